@@ -76,6 +76,7 @@ namespace ElraNex
 
                 if (_process == null || _process.HasExited)
                 {
+                    _process?.Dispose();
                     _process = new Process
                     {
                         StartInfo = new ProcessStartInfo
@@ -154,10 +155,11 @@ namespace ElraNex
 
                 try
                 {
-                    // This exit code stops the whole service instead of triggering a restart.
+                    // This exit code stops the whole service instead of triggering a restart. Stop runs
+                    // OnStop, whose Join needs this lock released, so it runs on another thread.
                     if (_process.ExitCode == FORCE_CLOSE_EXIT_CODE)
                     {
-                        Stop();
+                        ThreadPool.QueueUserWorkItem(state => Stop());
                         return;
                     }
 
